@@ -982,13 +982,18 @@ namespace AuraTaktV2
         }
 
         /// <summary>
-        /// Writes only BytesRecorded bytes, since the buffer can be larger than the captured data.
-        /// The null check skips buffers that arrive after StopRecording has released the writer.
+        /// Scales each 16-bit sample by the recording volume and writes only BytesRecorded bytes,
+        /// since the buffer can be larger than the captured data. The null check skips buffers
+        /// that arrive after StopRecording has released the writer.
         /// </summary>
         private void OnDataAvailable(object? sender, WaveInEventArgs e)
         {
             if (_waveFileWriter != null)
             {
+                for (int i = 0; i + 1 < e.BytesRecorded; i += 2)
+                {
+                    BitConverter.TryWriteBytes(e.Buffer.AsSpan(i), (short)(BitConverter.ToInt16(e.Buffer, i) * _recordingVolume));
+                }
                 _waveFileWriter.Write(e.Buffer, 0, e.BytesRecorded);
             }
         }
