@@ -227,7 +227,7 @@ namespace AuraTaktV2
                     { "StopButton", "PARAR" },
                     { "Viertel", "Cuartos" },
                     { "Achtel", "Octavos" },
-                    { "Triolen", "Triolen" },
+                    { "Triolen", "Tresillos" },
                     { "4erGroup", "Grupo de 4" },
                     { "RecordingSection", "Grabación" },
                     { "RecordingDevice", "Dispositivo de grabación:" },
