@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using AuraTaktV2;
+using NAudio.Wave;
 using Xunit;
 
 namespace AuraTakt.Tests
@@ -20,11 +22,19 @@ namespace AuraTakt.Tests
             var folder = Directory.CreateTempSubdirectory("winmm").FullName;
             setenv("WINMM_STUB_OUT", folder, 1);
             var player = new MetronomePlayer();
+            // As at a steady tempo, each click starts after the previous one has finished. The
+            // stand-in never signals NAudio's buffer event, so that end comes after NAudio's
+            // latency of 300 ms.
+            var finished = new AutoResetEvent(false);
+            var waveOut = (WaveOutEvent)typeof(MetronomePlayer).GetField("_waveOut", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(player)!;
+            waveOut.PlaybackStopped += (_, _) => finished.Set();
 
             player.PlayMetronomeSound(true);
             Assert.Equal(1000, FrequencySent(folder, 1));
+            Assert.True(finished.WaitOne(TimeSpan.FromSeconds(5)));
             player.PlayMetronomeSound(false);
             Assert.Equal(800, FrequencySent(folder, 2));
+            Assert.True(finished.WaitOne(TimeSpan.FromSeconds(5)));
             player.PlayMetronomeSound(true);
             Assert.Equal(1000, FrequencySent(folder, 3));
         }
