@@ -36,7 +36,7 @@ namespace AuraTaktV2
         /// Stopwatch time in milliseconds at which the next step is due; 0 on start makes the first
         /// step fire on the first rendered frame.
         /// </summary>
-        private long _nextBeatTime = 0;
+        private double _nextBeatTime = 0;
 
         // Initialize the MetronomePlayer
         private readonly MetronomePlayer _metronomePlayer = new MetronomePlayer();
@@ -79,6 +79,11 @@ namespace AuraTaktV2
         /// only while it is not null.
         /// </summary>
         private WaveFileWriter _waveFileWriter;
+        /// <summary>
+        /// Held while a captured buffer is written and while StopRecording releases the writer,
+        /// because the capture thread can still deliver a buffer after recording was stopped.
+        /// </summary>
+        private readonly object _waveFileWriterLock = new object();
         /// <summary>
         /// The output device and the reader exist only while _isPlaybackActive is true; the reader
         /// is both the audio source and the source of the position shown on the slider.
@@ -739,13 +744,18 @@ namespace AuraTaktV2
                 // Move to next beat
                 _currentBeat = (_currentBeat + 1) % _totalBeats;
                 // Both counters wrap: with 12 steps, step 11 is followed by 0. The next due time
-                // counts from this frame's time, not from the previous due time, and is cut to
-                // whole milliseconds. At 90 BPM with Triolen a step is 222.2 ms, so a step firing
-                // at 1000 is followed by one due at 1222.
+                // counts from this step's due time, so a frame's lateness does not add up: at 90
+                // BPM with Triolen a step is 222.2 ms, so a step due at 1000 and firing at 1010 is
+                // followed by one due at 1222.2. After a stall of a whole step or more, it counts
+                // from this frame's time instead, so missed steps are not played in a burst.
                 _currentSubdivision = (_currentSubdivision + 1) % _beatSubdivision;
                 
                 // Schedule the next beat
-                _nextBeatTime = (long)(currentTime + beatDurationMicroseconds);
+                _nextBeatTime += beatDurationMicroseconds;
+                if (_nextBeatTime <= currentTime)
+                {
+                    _nextBeatTime = currentTime + beatDurationMicroseconds;
+                }
             }
         }
         
@@ -960,9 +970,10 @@ namespace AuraTaktV2
                 // every captured buffer has a file to go to.
                 _waveIn.DataAvailable += OnDataAvailable;
                 
-                // Start recording
-                _waveIn.StartRecording();
+                // Start recording. The flag is set first, so that StopRecording in the catch below
+                // also releases the device and the writer when the start fails.
                 _isRecording = true;
+                _waveIn.StartRecording();
                 _recordingStartTime = DateTime.Now;
                 
                 // Update UI
@@ -983,18 +994,21 @@ namespace AuraTaktV2
 
         /// <summary>
         /// Scales each 16-bit sample by the recording volume and writes only BytesRecorded bytes,
-        /// since the buffer can be larger than the captured data. The null check skips buffers
-        /// that arrive after StopRecording has released the writer.
+        /// since the buffer can be larger than the captured data. The null check, under the
+        /// writer lock, skips buffers that arrive after StopRecording has released the writer.
         /// </summary>
         private void OnDataAvailable(object? sender, WaveInEventArgs e)
         {
-            if (_waveFileWriter != null)
+            lock (_waveFileWriterLock)
             {
-                for (int i = 0; i + 1 < e.BytesRecorded; i += 2)
+                if (_waveFileWriter != null)
                 {
-                    BitConverter.TryWriteBytes(e.Buffer.AsSpan(i), (short)(BitConverter.ToInt16(e.Buffer, i) * _recordingVolume));
+                    for (int i = 0; i + 1 < e.BytesRecorded; i += 2)
+                    {
+                        BitConverter.TryWriteBytes(e.Buffer.AsSpan(i), (short)(BitConverter.ToInt16(e.Buffer, i) * _recordingVolume));
+                    }
+                    _waveFileWriter.Write(e.Buffer, 0, e.BytesRecorded);
                 }
-                _waveFileWriter.Write(e.Buffer, 0, e.BytesRecorded);
             }
         }
 
@@ -1025,9 +1039,9 @@ namespace AuraTaktV2
         }
 
         /// <summary>
-        /// Clears the flag first, then stops and disposes the input before the writer, so capture
-        /// ends before the file is closed. Disposing the writer completes the WAV header that
-        /// playback and saving read.
+        /// Clears the flag first, then stops and disposes the input before the writer. The capture
+        /// thread may still be writing a last buffer, so the writer is released under the writer
+        /// lock. Disposing the writer completes the WAV header that playback and saving read.
         /// </summary>
         private void StopRecording()
         {
@@ -1043,10 +1057,13 @@ namespace AuraTaktV2
                 _waveIn = null;
             }
             
-            if (_waveFileWriter != null)
+            lock (_waveFileWriterLock)
             {
-                _waveFileWriter.Dispose();
-                _waveFileWriter = null;
+                if (_waveFileWriter != null)
+                {
+                    _waveFileWriter.Dispose();
+                    _waveFileWriter = null;
+                }
             }
             
             // Update UI
@@ -1079,7 +1096,9 @@ namespace AuraTaktV2
                 // Stop existing playback
                 StopPlayback();
                 
-                // Start playback
+                // Start playback. The flag is set first, so that StopPlayback in the catch below
+                // also releases the reader and the device when the start fails.
+                _isPlaybackActive = true;
                 _audioFileReader = new AudioFileReader(_tempAudioFile);
                 _playbackDevice = new WaveOutEvent();
                 _playbackDevice.Init(_audioFileReader);
@@ -1088,7 +1107,6 @@ namespace AuraTaktV2
                 _playbackDevice.Volume = _playbackVolume;
                 _playbackDevice.Play();
                 
-                _isPlaybackActive = true;
                 PlaybackPositionSlider.IsEnabled = true;
                 
                 // Display playback time
@@ -1259,8 +1277,8 @@ namespace AuraTaktV2
             {
                 _updatingPlaybackSlider = true;
                 // Progress as a percentage of the total length: 10 s into a 40 s take puts the
-                // slider at 25.
-                double progress = (_audioFileReader.CurrentTime.TotalSeconds / _audioFileReader.TotalTime.TotalSeconds) * 100;
+                // slider at 25. A take without audio stays at 0, as the slider takes no NaN.
+                double progress = _audioFileReader.TotalTime > TimeSpan.Zero ? (_audioFileReader.CurrentTime.TotalSeconds / _audioFileReader.TotalTime.TotalSeconds) * 100 : 0;
                 PlaybackPositionSlider.Value = progress;
                 _updatingPlaybackSlider = false;
                 
@@ -1270,11 +1288,15 @@ namespace AuraTaktV2
         }
         
         /// <summary>
-        /// Deletes the temporary take when the window closes. Any failure to delete is swallowed,
-        /// so closing always goes ahead.
+        /// Deletes the temporary take when the window closes, after stopping a recording or
+        /// playback that holds it open. Any failure to delete is swallowed, so closing always goes
+        /// ahead.
         /// </summary>
         private void MainWindow_Closing(object? sender, CancelEventArgs e)
         {
+            StopRecording();
+            StopPlayback();
+            
             // Clean up temp file
             if (System.IO.File.Exists(_tempAudioFile))
             {
