@@ -23,8 +23,8 @@ namespace AuraTakt.Tests
             setenv("WINMM_STUB_OUT", folder, 1);
             var player = new MetronomePlayer();
             // As at a steady tempo, each click starts after the previous one has finished. The
-            // stand-in never signals NAudio's buffer event, so that end comes after NAudio's
-            // latency of 300 ms.
+            // stand-in never signals NAudio's buffer event, so that end comes only when NAudio's
+            // wait for the event times out.
             var finished = new AutoResetEvent(false);
             var waveOut = (WaveOutEvent)typeof(MetronomePlayer).GetField("_waveOut", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(player)!;
             waveOut.PlaybackStopped += (_, _) => finished.Set();
