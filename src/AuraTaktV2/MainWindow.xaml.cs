@@ -709,7 +709,7 @@ namespace AuraTaktV2
             
             long currentTime = _stopwatch.ElapsedMilliseconds;
             // Duration of one subdivision step in milliseconds
-            double beatDurationMicroseconds = (60000.0 / _beatTempo) / _beatSubdivision;
+            double beatDurationMilliseconds = (60000.0 / _beatTempo) / _beatSubdivision;
             
             // Check timing for current beat
             if (currentTime >= _nextBeatTime)
@@ -751,10 +751,10 @@ namespace AuraTaktV2
                 _currentSubdivision = (_currentSubdivision + 1) % _beatSubdivision;
                 
                 // Schedule the next beat
-                _nextBeatTime += beatDurationMicroseconds;
+                _nextBeatTime += beatDurationMilliseconds;
                 if (_nextBeatTime <= currentTime)
                 {
-                    _nextBeatTime = currentTime + beatDurationMicroseconds;
+                    _nextBeatTime = currentTime + beatDurationMilliseconds;
                 }
             }
         }
