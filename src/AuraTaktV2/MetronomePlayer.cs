@@ -44,10 +44,9 @@ namespace AuraTaktV2
             int sampleRate = 44100;
             // Stays just under short.MaxValue (32767), so the cast of each sample never wraps.
             int amplitude = 32760;
-            double length = duration;
 
             // At 44100 Hz and 0.1 s this gives 4410 samples, or 8820 bytes.
-            for (int i = 0; i < (int)(sampleRate * length); i++)
+            for (int i = 0; i < (int)(sampleRate * duration); i++)
             {
                 var sample = amplitude * Math.Sin(2 * Math.PI * frequency * i / sampleRate);
                 writer.Write((short)sample);
