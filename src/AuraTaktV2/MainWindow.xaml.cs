@@ -573,15 +573,14 @@ namespace AuraTaktV2
             VisualizationCanvas.Children.Clear();
             _beatDots.Clear();
 
-            int singleMeasureBeats = _beatsPerMeasure * _beatSubdivision;
             int dotSize = 16;
             int subDotSize = 14;
             int spacing = 25;
             int rowHeight = 35;
             
-            // Dividing by 1 leaves exactly one row per measure, so 3 measures give 3 rows.
-            int rows = (int)Math.Ceiling((double)_numberOfMeasures / 1);
-            int maxBeatsInRow = singleMeasureBeats;
+            // One row per measure, so 3 measures give 3 rows.
+            int rows = _numberOfMeasures;
+            int maxBeatsInRow = _beatsPerMeasure * _beatSubdivision;
 
             // Anpassung der Punktgröße, wenn es viele Beats gibt
             if (maxBeatsInRow > 16)
